@@ -66,6 +66,9 @@ namespace PSMService.Tests
     {
         private readonly HostFixture Fixture;
 
+        //caption to name of the tbl... and qdf... tables and views of the fixture
+        private const string TableNames = "{\"Users\":\"tblUsers\",\"tblSettings\":\"tblSettings\",\"tblNotes\":\"tblNotes\",\"qdfGuests\":\"qdfGuests\"}";
+
         public ServiceTests(HostFixture fixture)
         {
             Fixture = fixture;
@@ -103,14 +106,13 @@ namespace PSMService.Tests
         [Fact]
         public void GetTableList()
         {
-            var Dic = "{\"Users\":\"tblUsers\",\"tblSettings\":\"tblSettings\",\"tblNotes\":\"tblNotes\",\"qdfGuests\":\"qdfGuests\"}";
-            Assert.Equal(new[] { "Users", "tblSettings", "tblNotes", "qdfGuests", Dic }, JsonConvert.DeserializeObject<string[]>(Get("GetTableList/")));
+            Assert.Equal(new[] { "Users", "tblSettings", "tblNotes", "qdfGuests", TableNames }, JsonConvert.DeserializeObject<string[]>(Get("GetTableList/")));
         }
 
         [Fact]
         public void GetDicTableNames()
         {
-            Assert.Equal("{\"Users\":\"tblUsers\",\"tblSettings\":\"tblSettings\",\"tblNotes\":\"tblNotes\",\"qdfGuests\":\"qdfGuests\"}", new CustomerService().GetDicTableNames());
+            Assert.Equal(TableNames, new CustomerService().GetDicTableNames());
         }
 
         [Fact]
