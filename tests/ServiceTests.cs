@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Configuration;
 using System.Data.Common;
 using System.IO;
@@ -17,7 +16,7 @@ namespace PSMService.Tests
     // A fresh database at the Data Source of App.config, and CustomerService hosted on loopback
     public class HostFixture : IDisposable
     {
-        public WebServiceHost Host;
+        private WebServiceHost Host;
         public string BaseAddress;
         private string DataSource;
 
