@@ -47,6 +47,12 @@ namespace PSMService
             try
             {
                 Res = ExecuteScalarWithParameters("SELECT ID FROM tblUsers WHERE UserName = ? AND UserPassword = ?", Login, Password).ToString();
+
+                //no such user and password: the lookup answers its error text
+                if (Res.StartsWith("false: "))
+                {
+                    Res = "0";
+                }
             }
             catch (Exception)
             {
@@ -92,7 +98,7 @@ namespace PSMService
                 for (int i = 0; i < Tables.Rows.Count; i++)
                 {
                     TableName = Tables.Rows[i][2].ToString();
-                    TableUCase = TableName.Substring(0, 3);
+                    TableUCase = TableName.Substring(0, Math.Min(3, TableName.Length));
 
                     if (TableUCase == "tbl" || TableUCase == "qdf")
                     {
@@ -103,7 +109,11 @@ namespace PSMService
                             TableCaption = TableName;
                         }
 
-                        DicTables.Add(TableCaption, TableName);
+                        //the first table of a caption is kept
+                        if (!DicTables.ContainsKey(TableCaption))
+                        {
+                            DicTables.Add(TableCaption, TableName);
+                        }
                     }
                 }
 
@@ -138,7 +148,7 @@ namespace PSMService
             for (int i = 0; i < Tables.Rows.Count; i++)
             {
                 TableName = Tables.Rows[i][2].ToString();
-                TableUCase = TableName.Substring(0, 3);
+                TableUCase = TableName.Substring(0, Math.Min(3, TableName.Length));
                 
                 //в таблицу попадает только все таблицы и обобщенные таблицы
                 if (TableUCase == "tbl" || TableUCase == "qdf")
@@ -195,12 +205,12 @@ namespace PSMService
             DataTable dt = new DataTable();
 
             //add row if the table is empty
-            if (Convert.ToInt64(ExecuteScalar("SELECT COUNT(ID) FROM " + TableName)) < 1)
+            if (Convert.ToInt64(ExecuteScalar("SELECT COUNT(ID) FROM " + QuoteName(TableName))) < 1)
             {
-                ExecuteNonQuery("INSERT INTO " + TableName + " (ID) SELECT IIF(MAX(ID) > 0, MAX(ID) + 1, 1) FROM " + TableName);
+                ExecuteNonQuery("INSERT INTO " + QuoteName(TableName) + " (ID) SELECT IIF(MAX(ID) > 0, MAX(ID) + 1, 1) FROM " + QuoteName(TableName));
             }
 
-            OleDbDataAdapter da = new OleDbDataAdapter("SELECT * FROM " + TableName, Conn);
+            OleDbDataAdapter da = new OleDbDataAdapter("SELECT * FROM " + QuoteName(TableName), Conn);
             da.Fill(dt);
             dt.TableName = TableName;
 
@@ -214,12 +224,12 @@ namespace PSMService
             OleDbConnection Conn = GetConnection(ConnString);
 
             //add row if the table is empty
-            if (Convert.ToInt64(ExecuteScalar("SELECT COUNT(ID) FROM " + TableName)) < 1)
+            if (Convert.ToInt64(ExecuteScalar("SELECT COUNT(ID) FROM " + QuoteName(TableName))) < 1)
             {
-                ExecuteNonQuery("INSERT INTO " + TableName + " (ID) SELECT IIF(MAX(ID) > 0, MAX(ID) + 1, 1) FROM " + TableName);
+                ExecuteNonQuery("INSERT INTO " + QuoteName(TableName) + " (ID) SELECT IIF(MAX(ID) > 0, MAX(ID) + 1, 1) FROM " + QuoteName(TableName));
             }
 
-            OleDbDataAdapter da = new OleDbDataAdapter("SELECT * FROM " + TableName, Conn);
+            OleDbDataAdapter da = new OleDbDataAdapter("SELECT * FROM " + QuoteName(TableName), Conn);
 
             DataSet ds = new DataSet();
             da.Fill(ds, TableName);
@@ -242,7 +252,7 @@ namespace PSMService
             OleDbConnection Conn = GetConnection(ConnString);
 
             //create table
-            OleDbDataAdapter da = new OleDbDataAdapter("SELECT TOP 1 * FROM " + TableName, Conn);
+            OleDbDataAdapter da = new OleDbDataAdapter("SELECT TOP 1 * FROM " + QuoteName(TableName), Conn);
             DataTable dt = new DataTable();
             da.Fill(dt);
             DataColumnCollection dcc = dt.Columns;
@@ -273,16 +283,17 @@ namespace PSMService
         {
             try
             {
-                OleDbConnection Conn = GetConnection(ConnString);
+                using (OleDbConnection Conn = GetConnection(ConnString))
+                {
+                    var cmd = new OleDbCommand(Query, Conn);
+                    int RowNo = cmd.ExecuteNonQuery();
 
-                var cmd = new OleDbCommand(Query, Conn);
-                int RowNo = cmd.ExecuteNonQuery();
+                    string Res = RowNo.ToString();
 
-                string Res = RowNo.ToString();
+                    Conn.Close();
 
-                Conn.Close();
-
-                return Res;
+                    return Res;
+                }
             }
             catch (Exception e)
             {
@@ -294,14 +305,15 @@ namespace PSMService
         {
             try
             {
-                OleDbConnection Conn = GetConnection(ConnString);
+                using (OleDbConnection Conn = GetConnection(ConnString))
+                {
+                    var cmd = new OleDbCommand(Query, Conn);
+                    string Res = cmd.ExecuteScalar().ToString();
 
-                var cmd = new OleDbCommand(Query, Conn);
-                string Res = cmd.ExecuteScalar().ToString();
+                    Conn.Close();
 
-                Conn.Close();
-
-                return Res;
+                    return Res;
+                }
             }
             catch (Exception e)
             {
@@ -313,23 +325,30 @@ namespace PSMService
         {
             try
             {
-                OleDbConnection Conn = GetConnection(ConnString);
-
-                var cmd = new OleDbCommand(Query, Conn);
-                for (int i = 0; i < Values.Length; i++)
+                using (OleDbConnection Conn = GetConnection(ConnString))
                 {
-                    cmd.Parameters.AddWithValue("@p" + i, (object)Values[i] ?? DBNull.Value);
+                    var cmd = new OleDbCommand(Query, Conn);
+                    for (int i = 0; i < Values.Length; i++)
+                    {
+                        cmd.Parameters.AddWithValue("@p" + i, (object)Values[i] ?? DBNull.Value);
+                    }
+                    string Res = cmd.ExecuteScalar().ToString();
+
+                    Conn.Close();
+
+                    return Res;
                 }
-                string Res = cmd.ExecuteScalar().ToString();
-
-                Conn.Close();
-
-                return Res;
             }
             catch (Exception e)
             {
                 return "false: " + e.Message;
             }
+        }
+
+        //a table name as an identifier in brackets, so that it can't carry SQL of its own
+        private static string QuoteName(string Name)
+        {
+            return "[" + Name.Replace("]", "]]") + "]";
         }
     }
 }

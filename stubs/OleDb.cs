@@ -7,7 +7,7 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.OleDb
 {
-    public class OleDbConnection
+    public class OleDbConnection : IDisposable
     {
         internal SqliteConnection Connection;
 
@@ -31,6 +31,11 @@ namespace System.Data.OleDb
         public void Close()
         {
             Connection.Close();
+        }
+
+        public void Dispose()
+        {
+            Connection.Dispose();
         }
 
         //as Access answers "Tables": its tables and saved queries (views), the name in the third column

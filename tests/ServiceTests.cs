@@ -27,7 +27,7 @@ namespace PSMService.Tests
             File.Delete(DataSource);
 
             Execute(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql")));
-            Execute("CREATE TABLE tblNotes (ID INTEGER PRIMARY KEY, Note VARCHAR(255)); CREATE TABLE Archive (ID INTEGER PRIMARY KEY); CREATE VIEW qdfGuests AS SELECT UserName FROM tblUsers WHERE UserPassword = ''");
+            Execute("CREATE TABLE tblNotes (ID INTEGER PRIMARY KEY, Note VARCHAR(255)); CREATE TABLE [Archive Notes] (ID INTEGER PRIMARY KEY); CREATE VIEW qdfGuests AS SELECT UserName FROM tblUsers WHERE UserPassword = ''");
             Execute("INSERT INTO tblUsers (UserName, UserPassword) VALUES (?, ?), (?, ?)", "admin", "secret", "guest", "");
             Execute("INSERT INTO tblSettings (SettingName, SettingValue) VALUES (?, ?), (?, ?)", "tblUsers.Caption", "Users", "tblUsers.UserName.Caption", "Name");
 
@@ -93,7 +93,7 @@ namespace PSMService.Tests
         {
             Assert.Equal("1", Get("Login/admin/secret/"));
             Assert.Equal("2", Get("Login/guest/null/"));
-            Assert.StartsWith("false: ", Get("Login/admin/wrong/"));
+            Assert.Equal("0", Get("Login/admin/wrong/"));
         }
 
         [Fact]
@@ -117,12 +117,12 @@ namespace PSMService.Tests
         [Fact]
         public void SameCaptionTwice()
         {
-            //the table list keeps the first table of a caption; the dictionary of table names fails
+            //both keep the first table of a caption
             Fixture.Execute("INSERT INTO tblSettings (SettingName, SettingValue) VALUES (?, ?)", "tblNotes.Caption", "Users");
             try
             {
                 Assert.DoesNotContain("tblNotes", Get("GetTableList/"));
-                Assert.StartsWith("ServerGetDicTableNamesError: ", new CustomerService().GetDicTableNames());
+                Assert.Equal(TableNames.Replace(",\"tblNotes\":\"tblNotes\"", ""), new CustomerService().GetDicTableNames());
             }
             finally
             {
@@ -141,18 +141,21 @@ namespace PSMService.Tests
         {
             //an empty table first gets one row, ID 1
             Assert.Equal("[{\"ID\":1,\"Note\":null}]", Get("GetDataTable/tblNotes/"));
+            Assert.Equal("[{\"ID\":1}]", Get("GetDataTable/Archive%20Notes/"));
         }
 
         [Fact]
         public void GetDataSet()
         {
             Assert.Equal("{\"tblUsers\":[{\"ID\":1,\"UserName\":\"admin\",\"UserPassword\":\"secret\"},{\"ID\":2,\"UserName\":\"guest\",\"UserPassword\":\"\"}]}", Get("GetDataSet/tblUsers/"));
+            Assert.Equal("{\"Archive Notes\":[{\"ID\":1}]}", Get("GetDataSet/Archive%20Notes/"));
         }
 
         [Fact]
         public void GetDicFieldNames()
         {
             Assert.Equal("{\"ID\":\"ID\",\"UserName\":\"Name\",\"UserPassword\":\"UserPassword\"}", Get("GetDicFieldNames/tblUsers/"));
+            Assert.Equal("{\"ID\":\"ID\"}", Get("GetDicFieldNames/Archive%20Notes/"));
         }
 
         [Fact]
