@@ -46,7 +46,7 @@ namespace PSMService
 
             try
             {
-                Res = ExecuteScalarWithParameters("SELECT ID FROM tblUsers WHERE UserName = ? AND UserPassword = ?", Login, Password).ToString();
+                Res = ExecuteScalarWithParameters("SELECT ID FROM tblUsers WHERE UserName = ? AND UserPassword = ?", Login, Password);
 
                 //no such user and password: the lookup answers its error text
                 if (Res.StartsWith("false: "))
@@ -70,7 +70,7 @@ namespace PSMService
             OleDbConnection Conn = GetConnection(ConnString);
 
             //get user name by id
-            string UserName = ExecuteScalarWithParameters("SELECT UserName FROM tblUsers WHERE ID = ?", UserID).ToString();
+            string UserName = ExecuteScalarWithParameters("SELECT UserName FROM tblUsers WHERE ID = ?", UserID);
 
             //close connection
             Conn.Close();
@@ -102,7 +102,7 @@ namespace PSMService
 
                     if (TableUCase == "tbl" || TableUCase == "qdf")
                     {
-                        TableCaption = ExecuteScalarWithParameters("SELECT TOP 1 SettingValue FROM tblSettings WHERE SettingName = ?", TableName + ".Caption").ToString();
+                        TableCaption = ExecuteScalarWithParameters("SELECT TOP 1 SettingValue FROM tblSettings WHERE SettingName = ?", TableName + ".Caption");
 
                         if (TableCaption == "" || TableCaption.Contains("false"))
                         {
@@ -153,7 +153,7 @@ namespace PSMService
                 //в таблицу попадает только все таблицы и обобщенные таблицы
                 if (TableUCase == "tbl" || TableUCase == "qdf")
                 {
-                    TableViewName = ExecuteScalarWithParameters("SELECT TOP 1 SettingValue FROM tblSettings WHERE SettingName = ?", TableName + ".Caption").ToString();
+                    TableViewName = ExecuteScalarWithParameters("SELECT TOP 1 SettingValue FROM tblSettings WHERE SettingName = ?", TableName + ".Caption");
 
                     if (TableViewName == "" || TableViewName.Contains("false"))
                     {
@@ -261,7 +261,7 @@ namespace PSMService
             string FieldCaption;
             for (int i = 0; i < dcc.Count; i++)
             {
-                FieldCaption = ExecuteScalarWithParameters("SELECT TOP 1 SettingValue FROM tblSettings WHERE SettingName = ?", TableName + "." + dcc[i].Caption + ".Caption").ToString();
+                FieldCaption = ExecuteScalarWithParameters("SELECT TOP 1 SettingValue FROM tblSettings WHERE SettingName = ?", TableName + "." + dcc[i].Caption + ".Caption");
 
                 if (FieldCaption == "" || FieldCaption.Contains("false"))
                 {
