@@ -93,14 +93,14 @@ namespace PSMService
                 DataTable Tables = connection.GetSchema("Tables");
                 string TableName;
                 string TableCaption;
-                String TableUCase;
+                String TablePrefix;
 
                 for (int i = 0; i < Tables.Rows.Count; i++)
                 {
                     TableName = Tables.Rows[i][2].ToString();
-                    TableUCase = TableName.Substring(0, Math.Min(3, TableName.Length));
+                    TablePrefix = TableName.Substring(0, Math.Min(3, TableName.Length));
 
-                    if (TableUCase == "tbl" || TableUCase == "qdf")
+                    if (TablePrefix == "tbl" || TablePrefix == "qdf")
                     {
                         TableCaption = ExecuteScalarWithParameters("SELECT TOP 1 SettingValue FROM tblSettings WHERE SettingName = ?", TableName + ".Caption");
 
@@ -143,15 +143,15 @@ namespace PSMService
             DataTable Tables = Conn.GetSchema("Tables");
             string TableName;
             string TableViewName;
-            String TableUCase;
+            String TablePrefix;
 
             for (int i = 0; i < Tables.Rows.Count; i++)
             {
                 TableName = Tables.Rows[i][2].ToString();
-                TableUCase = TableName.Substring(0, Math.Min(3, TableName.Length));
+                TablePrefix = TableName.Substring(0, Math.Min(3, TableName.Length));
                 
                 //в таблицу попадает только все таблицы и обобщенные таблицы
-                if (TableUCase == "tbl" || TableUCase == "qdf")
+                if (TablePrefix == "tbl" || TablePrefix == "qdf")
                 {
                     TableViewName = ExecuteScalarWithParameters("SELECT TOP 1 SettingValue FROM tblSettings WHERE SettingName = ?", TableName + ".Caption");
 
