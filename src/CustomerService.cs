@@ -286,9 +286,7 @@ namespace PSMService
                 using (OleDbConnection Conn = GetConnection(ConnString))
                 {
                     var cmd = new OleDbCommand(Query, Conn);
-                    int RowNo = cmd.ExecuteNonQuery();
-
-                    string Res = RowNo.ToString();
+                    string Res = cmd.ExecuteNonQuery().ToString();
 
                     Conn.Close();
 
